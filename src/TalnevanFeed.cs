@@ -57,9 +57,10 @@ internal static class TalnevanFeed
         public double Dom1 = double.NaN;
         public double Dom2 = double.NaN;
         /// <summary>
-        /// Each row holds a strike, a total and an optional per-expiry array, which may be null.
+        /// Each row holds a strike, its net value and an optional array with the strike's values 1, 5 and 10
+        /// minutes ago, which may be null.
         /// </summary>
-        public (double K, double Total, double[] Expir)[] Perfil;
+        public (double Precio, double Neto, double[] Puntos)[] Perfil;
     }
 
     /// <summary>
