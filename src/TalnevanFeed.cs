@@ -27,11 +27,15 @@ namespace Cydeto.GexProTk;
 /// Un solo WebSocket por proceso de ATAS, con un canal por cada activo que alguien mire, en vez de uno por indicador y por instrumento.</summary>
 internal static class TalnevanFeed
 {
-    private const string Api = "https://api.feedservice.example";
     /// <summary>
-    /// The token is URI-escaped and appended to this prefix, so it travels in the query string.
+    /// TALNEVAN_API, when it is set (e.g. http://127.0.0.1:5080), points the client at another address.
     /// </summary>
-    private const string Ws = "wss://api.feedservice.example/v2/stream?token=";
+    private static readonly string Api = Environment.GetEnvironmentVariable("TALNEVAN_API") is { Length: > 0 } api ? api : "https://api.feedservice.example";
+    /// <summary>
+    /// The same host as Api (http→ws, https→wss). The token is URI-escaped and appended to this prefix,
+    /// so it travels in the query string.
+    /// </summary>
+    private static readonly string Ws = "ws" + Api.Substring(4) + "/v2/stream?token=";
 
     /// <summary>Una muestra de la historia.</summary>
     internal sealed class Muestra
@@ -321,6 +325,9 @@ internal static class TalnevanFeed
                 // that is still connecting.
                 _ws = ws;
                 espera = 5;
+                // A wake-up asked for before this connection is spent, so it cannot cut a later
+                // wait short (the 60 s after a session conflict among them).
+                Despertar.Wait(0);
                 // volver a suscribir: una reconexión devuelve la historia de cada activo
                 foreach (var c in Todos()) await EnviarSub(c, true);
                 // History loads in the background, so the receive loop starts at once.

@@ -1,6 +1,6 @@
 /*
- * What the tests share: one collection run in order (TalnevanFeed is process-wide), a chart as ATAS
- * gives it to the indicator, frames polled with a bound, and the recorded lines read back.
+ * What the tests share: a chart as ATAS gives it to the indicator, frames polled with a bound, and
+ * the recorded lines read back.
  */
 using System;
 using System.Collections.Generic;
@@ -11,8 +11,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using ATAS.Indicators;
 using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Cydeto.GexProTk.Tests;
 
@@ -45,6 +43,9 @@ internal static class Grafico
             Thread.Sleep(100);
         }
     }
+
+    /// <summary>La cabecera "símbolo vencimiento  ·  spot …  ·  hora ET", o null.</summary>
+    public static string Cabecera(List<string> cuadro) => Textos(cuadro).Select(t => t.Texto).FirstOrDefault(t => t.Contains("  ·  spot "));
 
     public static IEnumerable<(string Texto, int X, int Y, string Color)> Textos(List<string> cuadro) =>
         from l in cuadro

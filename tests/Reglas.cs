@@ -13,6 +13,7 @@ using Xunit;
 
 namespace Cydeto.GexProTk.Tests;
 
+[Collection("GexPro")]
 public class Reglas
 {
     [Fact]
