@@ -89,7 +89,8 @@ public class Reglas
         Assert.Equal(int.MinValue >> 1, Tiempo.XPorTiempo(ind, Vela, t0));
 
         // 10 barras de 20 px que acaban en x = 300: la 0 empieza en 100 y la 1 en 120
-        Grafico.Abrir(ind, 0, 100, Enumerable.Range(0, 10).Select(i => t0.AddMinutes(i)));
+        foreach (var i in Enumerable.Range(0, 10))
+            ind.AgregarVela(t0.AddMinutes(i));
         ind.FijarGrafico(new Rectangle(0, 0, 300, 600), 0, 100, 20);
         Assert.Equal(105, Tiempo.XPorTiempo(ind, Vela, t0.AddSeconds(15)));
         Assert.Equal(100 - 100000, Tiempo.XPorTiempo(ind, Vela, t0.AddSeconds(-1)));
