@@ -29,13 +29,17 @@ var instantaneas = (datos["snapshots"]?.AsArray() ?? new JsonArray()).Select(s =
 var tokens = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
 var sesiones = new Dictionary<string, Conexion>();
 
+// Las instantáneas de un canal, en orden de tiempo.
+IEnumerable<(string Ticker, string Expiry, long Ts, JsonObject Data)> DelCanal(string ticker, string expiry) =>
+    instantaneas.Where(s => s.Ticker == ticker && s.Expiry == expiry);
+
 JsonObject Usuario(string email) => usuarios.FirstOrDefault(u => (string)u["email"] == email);
 
 // El estado de un canal hasta un instante: cada campo, el de la última instantánea que lo trae.
 JsonObject Estado(string ticker, string expiry, long hasta)
 {
     var d = new JsonObject();
-    foreach (var s in instantaneas.Where(s => s.Ticker == ticker && s.Expiry == expiry && s.Ts <= hasta))
+    foreach (var s in DelCanal(ticker, expiry).Where(s => s.Ts <= hasta))
         foreach (var (k, v) in s.Data)
             d[k] = v?.DeepClone();
     return d.Count == 0 ? null : d;
@@ -66,7 +70,7 @@ app.MapGet("/v2/gammalito/history", (HttpRequest req, string ticker, string expi
     if (!auth.StartsWith("Bearer ") || !tokens.ContainsKey(auth[7..]))
         return Results.Unauthorized();
     var historia = new JsonArray();
-    foreach (var s in instantaneas.Where(s => s.Ticker == ticker && s.Expiry == expiry && s.Ts >= from && s.Ts <= to))
+    foreach (var s in DelCanal(ticker, expiry).Where(s => s.Ts >= from && s.Ts <= to))
     {
         var m = new JsonObject();
         foreach (var k in new[] { "timestamp", "zero_gamma", "dominant_1", "dominant_2" })
@@ -121,7 +125,7 @@ app.Map("/v2/stream", async (HttpContext ctx, string token) =>
                     con.Canales[c.Key] = ahora;
             }
             foreach (var ((ticker, expiry), desde) in canales)
-                foreach (var s in instantaneas.Where(s => s.Ticker == ticker && s.Expiry == expiry && s.Ts > desde && s.Ts <= ahora))
+                foreach (var s in DelCanal(ticker, expiry).Where(s => s.Ts > desde && s.Ts <= ahora))
                     await con.Enviar(Mensaje(ticker, expiry, s.Data.DeepClone().AsObject()));
         }
     });
