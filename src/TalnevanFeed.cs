@@ -387,7 +387,8 @@ internal static class TalnevanFeed
             if (forzarLogin) _token = null; // la clave del login no sirve: en el siguiente intento saca una fresca
 
             // Waits for the backoff or a Reconectar wake-up, whichever comes first.
-            try { await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(espera), ct), Despertar.WaitAsync(ct)); }
+            // The semaphore's own timeout leaves no waiter behind to swallow a later wake-up.
+            try { await Despertar.WaitAsync(TimeSpan.FromSeconds(espera), ct); }
             catch (OperationCanceledException) { break; }
             if (ct.IsCancellationRequested) break;
             espera = Math.Min(60, espera * 2);

@@ -4,6 +4,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -136,7 +137,15 @@ public class Indicador(Servicio servicio)
             Grafico.Esperar(ind, c => Grafico.Textos(c).Any(t => t.Texto.Contains("abierto desde otra IP")));
         }
         using (var ind = Grafico.Abrir(new GexProTk { Email = "luis@ejemplo.com", Password = Servicio.Clave, Simbolo = "/NQ", Expiry = "zero" }, 20900, 21100))
+        {
             Grafico.Esperar(ind, c => Grafico.Textos(c).Any(t => t.Texto == "GEX Pro: tu suscripción a GEX Pro no está activa"));
+            // pasada una espera de 5 s entera, otro usuario conecta en el acto y no al acabar la siguiente
+            await Task.Delay(6500);
+            ind.Email = Ana;
+            var reloj = Stopwatch.StartNew();
+            Grafico.Esperar(ind, c => Grafico.Cabecera(c) != null);
+            Assert.True(reloj.Elapsed < TimeSpan.FromSeconds(3), reloj.Elapsed.ToString());
+        }
     }
 
     [Fact]
