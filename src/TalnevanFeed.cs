@@ -8,8 +8,6 @@
  * when the last channel goes away, and Reconectar aborts the socket and cuts the retry wait short.
  */
 using System;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
