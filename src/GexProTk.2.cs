@@ -184,7 +184,7 @@ public class GexProTk : Indicator
     /// Null before the first Suscribir and after each Desuscribir; OnRender reads it once without
     /// the lock.
     /// </summary>
-    private TalnevanFeed.Canal? _canal;
+    private TalnevanFeed.Canal _canal;
     private readonly Action _redibujar;
 
     // Aplica la opacidad a (0-255) al color
@@ -318,7 +318,6 @@ public class GexProTk : Indicator
         var etiquetas = new Etiquetas();
         // With the profile shown, labels sit left of it so they do not cover the bars.
         var xPlano = x1 - 8 - (_showProfile ? w : 0);
-        var xTexto = x0;
         var niveles = new List<(double Precio, string Etiqueta, Color Col, float[] Raya, float Ancho)>();
         if (_showMajors)
         {
@@ -340,7 +339,7 @@ public class GexProTk : Indicator
         foreach (var n in niveles.Where(n => n.Ancho > 0))
         {
             var y = Y(n.Precio);
-            context.DrawLine(Pluma(n.Col, n.Ancho, n.Raya), xTexto, y, x1, y);
+            context.DrawLine(Pluma(n.Col, n.Ancho, n.Raya), x0, y, x1, y);
         }
 
         // Levels whose prices round to the same tenth share one label: Zero at 5000.04 and Dom 1
