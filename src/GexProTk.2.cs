@@ -63,7 +63,7 @@ public class GexProTk : Indicator
     private static readonly Color Azul = Color.FromArgb(0x2A, 0x4B, 0xFF);
     private static readonly Color Blanco = Color.FromArgb(0xDC, 0xE2, 0xEE);
     private static readonly Color GrisCl = Color.FromArgb(0xA0, 0xAD, 0xC0);
-    private static readonly Color Fondo = Color.FromArgb(0x06, 0x0A, 0x14);
+    internal static readonly Color Fondo = Color.FromArgb(0x06, 0x0A, 0x14);
 
     private static readonly float[] Rayas = { 6, 5 };
     private static readonly float[] Puntos = { 2, 3 };

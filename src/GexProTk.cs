@@ -40,7 +40,7 @@ internal sealed class Etiquetas
             int x = xDer - sz.Width - 6;
             // A leader line is drawn only when the label moved more than 2 pixels.
             if (Math.Abs(ys[i] - y) > 2) g.DrawLine(new RenderPen(Color.FromArgb(150, c.R, c.G, c.B), 1f), xDer + 1, ys[i], xDer + 6, y);
-            g.FillRectangle(Color.FromArgb(215, 6, 10, 20), new Rectangle(x - 4, ys[i] - h / 2, sz.Width + 8, h), 5);
+            g.FillRectangle(Color.FromArgb(215, GexProTk.Fondo), new Rectangle(x - 4, ys[i] - h / 2, sz.Width + 8, h), 5);
             g.DrawString(t, f, c, x, ys[i] - sz.Height / 2);
         }
     }
